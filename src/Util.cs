@@ -203,7 +203,8 @@ namespace FiveMScanner
         }
     }
 
-    // Chiamate Win32 senza equivalente gestito.
+    // Chiamate Win32 senza equivalente gestito. kernel32 is named without ".dll": Windows finds it
+    // either way, and Mono's own map of "kernel32.dll" then leaves it to the stand-in library.
     static class Native
     {
         public const uint PROCESS_QUERY_INFORMATION = 0x0400, PROCESS_VM_READ = 0x0010;
@@ -227,19 +228,19 @@ namespace FiveMScanner
         [DllImport("user32.dll")]
         public static extern uint GetWindowThreadProcessId(IntPtr hWnd, out int pid);
 
-        [DllImport("kernel32.dll", SetLastError = true)]
+        [DllImport("kernel32", SetLastError = true)]
         public static extern IntPtr OpenProcess(uint access, bool inherit, int pid);
-        [DllImport("kernel32.dll")]
+        [DllImport("kernel32")]
         public static extern IntPtr VirtualQueryEx(IntPtr h, IntPtr addr, out MEMORY_BASIC_INFORMATION mi, IntPtr len);
-        [DllImport("kernel32.dll")]
+        [DllImport("kernel32")]
         public static extern bool ReadProcessMemory(IntPtr h, IntPtr addr, byte[] buf, IntPtr size, out IntPtr read);
-        [DllImport("kernel32.dll")]
+        [DllImport("kernel32")]
         public static extern bool CloseHandle(IntPtr h);
-        [DllImport("kernel32.dll")]
+        [DllImport("kernel32")]
         public static extern bool GetFirmwareType(out uint type);
-        [DllImport("kernel32.dll")]
+        [DllImport("kernel32")]
         public static extern ulong GetTickCount64();
-        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+        [DllImport("kernel32", CharSet = CharSet.Unicode)]
         public static extern uint QueryDosDevice(string device, StringBuilder target, int max);
 
         [DllImport("psapi.dll")]

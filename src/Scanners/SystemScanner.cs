@@ -264,15 +264,14 @@ namespace FiveMScanner.Scanners
             {
                 var l = line.Trim();
                 if (l.Length == 0 || !l.Contains(".")) continue;
-                // Identical trimmed lines are matched only once, so repeated cache entries give a
-                // single finding.
-                if (!seen.Add(l)) continue;
+                // For "label : value" lines only the text after the last colon is the domain. Each
+                // domain is matched once, so the header and "Record Name" lines of one cache entry,
+                // and repeated entries, give a single finding.
+                string dom = l.Contains(":") ? l.Substring(l.LastIndexOf(':') + 1).Trim() : l;
+                if (!seen.Add(dom)) continue;
                 var sev = Sig.MatchDomain(l, out var kw);
                 if (sev != null)
                 {
-                    // For "label : value" lines only the text after the last colon is reported as
-                    // the domain.
-                    string dom = l.Contains(":") ? l.Substring(l.LastIndexOf(':') + 1).Trim() : l;
                     ctx.Add(sev.Value, "Rete / DNS", "Sito di cheat visitato di recente: " + dom,
                         "Trovato nella cache DNS [" + kw + "]", sev.Value == Severity.Cheat ? 100 : 15);
                 }

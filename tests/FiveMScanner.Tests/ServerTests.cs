@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace FiveMScanner.Tests
@@ -41,30 +42,30 @@ namespace FiveMScanner.Tests
         string Received(string kind) => File.ReadAllText(Directory.GetFiles(dir, "*-" + kind).Single());
 
         [Fact]
-        public void CheckCode_accepts_a_known_code_and_shows_the_portal_error_otherwise()
+        public async Task CheckCode_accepts_a_known_code_and_shows_the_portal_error_otherwise()
         {
-            Assert.Null(Report.CheckCode("CASO-42").Result);
-            Assert.Equal("Codice caso non valido o scaduto", Report.CheckCode("CASO-0").Result);
+            Assert.Null(await Report.CheckCode("CASO-42"));
+            Assert.Equal("Codice caso non valido o scaduto", await Report.CheckCode("CASO-0"));
             Settings.Set("ScannerKey", "altra");
-            Assert.Equal("Chiave dello scanner non valida", Report.CheckCode("CASO-42").Result);
+            Assert.Equal("Chiave dello scanner non valida", await Report.CheckCode("CASO-42"));
         }
 
         [Fact]
-        public void SendPortal_hands_on_the_returned_case_code_and_stops_on_a_refusal()
+        public async Task SendPortal_hands_on_the_returned_case_code_and_stops_on_a_refusal()
         {
             var ctx = Scanned();
             string code = null, json = Report.ToJson(ctx);
-            Assert.Null(Report.SendPortal(json, "caso-42", c => code = c).Result);
+            Assert.Null(await Report.SendPortal(json, "caso-42", c => code = c));
             Assert.Equal("caso-42", code);
             Assert.Equal(json, Received("portal.json"));
-            Assert.Equal("il portale ha risposto 404", Report.SendPortal(json, "CASO-0", c => code = c).Result);
+            Assert.Equal("il portale ha risposto 404", await Report.SendPortal(json, "CASO-0", c => code = c));
         }
 
         [Fact]
-        public void SendDiscord_posts_the_embed_and_both_reports()
+        public async Task SendDiscord_posts_the_embed_and_both_reports()
         {
             var ctx = Scanned();
-            Assert.Null(Report.SendDiscord(ctx, "<html>report</html>", "{\"format\": 1}").Result);
+            Assert.Null(await Report.SendDiscord(ctx, "<html>report</html>", "{\"format\": 1}"));
             string body = Received("discord.txt");
             Assert.Contains("\"title\":\"Scan: CHEAT RILEVATO\"", body);
             Assert.Contains("\"color\":16732754", body);
@@ -76,13 +77,13 @@ namespace FiveMScanner.Tests
         }
 
         [Fact]
-        public void SendApi_is_refused_with_a_wrong_key()
+        public async Task SendApi_is_refused_with_a_wrong_key()
         {
             string json = Report.ToJson(Scanned());
-            Assert.Null(Report.SendApi(json).Result);
+            Assert.Null(await Report.SendApi(json));
             Assert.Equal(json, Received("api.json"));
             Settings.Set("ApiKey", "sbagliata");
-            Assert.Equal("Il sito ha risposto 401", Report.SendApi(json).Result);
+            Assert.Equal("Il sito ha risposto 401", await Report.SendApi(json));
         }
     }
 }

@@ -73,7 +73,7 @@ namespace FiveMScanner
             };
         }
 
-        void Show(string text, bool error = false)
+        void Status(string text, bool error = false)
         {
             status.ForeColor = error ? Color.Firebrick : SystemColors.ControlText;
             status.Text = text;
@@ -83,20 +83,20 @@ namespace FiveMScanner
         {
             string dir = folder.Text.Trim();
             string err = Session.ProbeWritable(dir);
-            if (err != null) { Show(err, true); return; }
+            if (err != null) { Status(err, true); return; }
             start.Enabled = false;
             if (!string.IsNullOrWhiteSpace(Config.PortalUrl))
             {
-                Show("Verifica del codice caso...");
+                Status("Verifica del codice caso...");
                 err = await Report.CheckCode(caseCode.Text.Trim());
-                if (err != null) { Show(err, true); start.Enabled = true; return; }
+                if (err != null) { Status(err, true); start.Enabled = true; return; }
             }
 
             ctx = new ScanContext { PlayerName = nick.Text.Trim(), DiscordId = discord.Text.Trim(), ScanGameMemory = gameMemory.Checked };
             ctx.OnLog = line => BeginInvoke((Action)(() => { log.AppendText(line + Environment.NewLine); status.Text = line; }));
             cancel.Enabled = true;
             log.Clear(); verdict.Text = result.Text = ""; verdict.BackColor = BackColor;
-            Show("Scansione in corso...");
+            Status("Scansione in corso...");
             await Task.Run(() => ctx.Run());
             cancel.Enabled = false;
             scanned = true;
@@ -112,22 +112,22 @@ namespace FiveMScanner
                           (reportPath != null && err == null ? "Report salvato in " + reportPath : "Report non salvato: " + err);
             result.Text = text;
 
-            Show("Invio del report...");
-            var sent = new System.Collections.Generic.List<string>();
+            Status("Invio del report...");
+            var notes = new System.Collections.Generic.List<string>();
             string e1 = await Try(() => Report.SendPortal(json, caseCode.Text.Trim(),
                 code => result.Text = text += "\r\nCodice caso: " + code));
-            if (e1 != null) sent.Add("Portale: " + e1);
+            if (e1 != null) notes.Add("Portale: " + e1);
             string e2 = await Try(() => Report.SendDiscord(ctx, html, json));
             if (e2 != null)
             {
-                sent.Add("Discord: " + e2);
-                try { sent.Add("Copia del report salvata in " + Report.SaveLocal(ctx, html, json)); }
-                catch (Exception ex) { sent.Add("Copia locale non salvata: " + ex.Message); }
+                notes.Add("Discord: " + e2);
+                try { notes.Add("Copia del report salvata in " + Report.SaveLocal(ctx, html, json)); }
+                catch (Exception ex) { notes.Add("Copia locale non salvata: " + ex.Message); }
             }
             string e3 = await Try(() => Report.SendApi(json));
-            if (e3 != null) sent.Add("API: " + e3);
-            result.Text = text + "\r\n" + string.Join("\r\n", sent);
-            Show(sent.Count == 0 ? "Report inviato. Puoi chiudere lo scanner." : "Scansione terminata. Puoi chiudere lo scanner.");
+            if (e3 != null) notes.Add("API: " + e3);
+            result.Text = text + "\r\n" + string.Join("\r\n", notes);
+            Status(notes.Count == 0 ? "Report inviato. Puoi chiudere lo scanner." : "Scansione terminata. Puoi chiudere lo scanner.");
             start.Enabled = true;
         }
 

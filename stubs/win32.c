@@ -231,24 +231,23 @@ uint32_t GetWindowThreadProcessId(void *hwnd, int *pid)
 
 #define DRIVER_BASE 0xFFFFF80000000000ULL
 
+static char **drivers;
+static int driver_count;
+
 BOOL EnumDeviceDrivers(void **bases, uint32_t cb, uint32_t *needed)
 {
-    char **l;
-    int n = read_lines("drivers.txt", &l);
-    free_lines(l, n);
-    *needed = (uint32_t)(n * sizeof(void *));
-    for (int i = 0; i < n && (uint32_t)((i + 1) * sizeof(void *)) <= cb; i++)
+    free_lines(drivers, driver_count);
+    driver_count = read_lines("drivers.txt", &drivers);
+    *needed = (uint32_t)(driver_count * sizeof(void *));
+    for (int i = 0; i < driver_count && (uint32_t)((i + 1) * sizeof(void *)) <= cb; i++)
         bases[i] = (void *)(uintptr_t)(DRIVER_BASE + (uint64_t)(i + 1) * 0x100000);
     return 1;
 }
 
+/* Names the modules of the last EnumDeviceDrivers, as their bases stand for them. */
 uint32_t GetDeviceDriverFileNameW(void *base, WCHAR *name, uint32_t size)
 {
-    char **l;
-    int n = read_lines("drivers.txt", &l);
     uint64_t i = ((uint64_t)(uintptr_t)base - DRIVER_BASE) / 0x100000;
-    uint32_t len = 0;
-    if (i >= 1 && i <= (uint64_t)n && size > 0) len = (uint32_t)utf8_to_wide(l[i - 1], name, size);
-    free_lines(l, n);
-    return len;
+    if (i < 1 || i > (uint64_t)driver_count || size == 0) return 0;
+    return (uint32_t)utf8_to_wide(drivers[i - 1], name, size);
 }

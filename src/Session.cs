@@ -323,9 +323,12 @@ if (-not $quiet) {
             catch (Exception e)
             {
                 // Fallback when PowerShell can't be started: the targets are queued for deletion
-                // at reboot and their paths are listed in the message.
-                foreach (var t in targets) MoveFileEx(t, null, MOVEFILE_DELAY_UNTIL_REBOOT);
-                return "Impossibile avviare la rimozione (" + e.Message + "). Lo scanner verrà eliminato al prossimo riavvio del PC: " + string.Join(", ", targets);
+                // at reboot and their paths are listed in the message. Queuing needs administrator
+                // rights; when it fails the message asks for deletion by hand instead.
+                bool queued = true;
+                foreach (var t in targets) queued &= MoveFileEx(t, null, MOVEFILE_DELAY_UNTIL_REBOOT);
+                return "Impossibile avviare la rimozione (" + e.Message + "). " + (queued ? "Lo scanner verrà eliminato al prossimo riavvio del PC: "
+                    : "Non è stato possibile programmarne l'eliminazione: elimina a mano ") + string.Join(", ", targets);
             }
         }
     }

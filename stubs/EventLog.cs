@@ -32,8 +32,9 @@ namespace System.Diagnostics.Eventing.Reader
         public object Value { get; }
     }
 
-    public class EventRecord
+    public class EventRecord : IDisposable
     {
+        public void Dispose() { }
         public int Id { get; internal set; }
         public DateTime? TimeCreated { get; internal set; }
         public string ProviderName { get; internal set; }

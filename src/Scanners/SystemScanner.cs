@@ -4,6 +4,7 @@ using System.Diagnostics.Eventing.Reader;
 using System.IO;
 using System.Linq;
 using System.Management;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 
 namespace FiveMScanner.Scanners
@@ -140,11 +141,12 @@ namespace FiveMScanner.Scanners
                 {
                     EventRecord rec;
                     int n = 0;
-                    while ((rec = r.ReadEvent()) != null && n++ < 500) list.Add(rec);
+                    while (n++ < 500 && (rec = r.ReadEvent()) != null) list.Add(rec);
                 }
             }
             catch { }
-            return list;
+            // Each record holds a native handle: it is released once the caller moves past it.
+            foreach (var rec in list) using (rec) yield return rec;
         }
 
         private static void Events(ScanContext ctx)
@@ -169,11 +171,12 @@ namespace FiveMScanner.Scanners
             {
                 string msg = "";
                 // All event properties are joined, so the keyword checks below hit service names
-                // and display names alike, in English or Italian.
+                // and display names alike, in English or Italian. "dps" counts only as a whole word,
+                // so the key name DPS matches and CDPSvc does not.
                 try { msg = string.Join(" ", rec.Properties.Select(p => p.Value?.ToString())); } catch { }
                 string lm = msg.ToLowerInvariant();
                 if (lm.Contains("sysmain") || lm.Contains("eventlog") || lm.Contains("event log") || lm.Contains("dnscache")
-                    || lm.Contains("pcasvc") || lm.Contains("diagnostic policy") || lm.Contains("dps") || lm.Contains("registro eventi"))
+                    || lm.Contains("pcasvc") || lm.Contains("diagnostic policy") || Regex.IsMatch(lm, @"\bdps\b") || lm.Contains("registro eventi"))
                 {
                     ctx.Add(Severity.Sospetto, "Registro eventi", "Tipo di avvio di un servizio chiave modificato",
                         Util.Fmt(rec.TimeCreated) + "  " + Util.Trunc(msg, 200), 15, rec.TimeCreated);

@@ -145,11 +145,12 @@ namespace FiveMScanner.Scanners
                 using (var r = new EventLogReader(q))
                 {
                     EventRecord e; int n = 0;
-                    while ((e = r.ReadEvent()) != null && n++ < max) list.Add(e);
+                    while (n++ < max && (e = r.ReadEvent()) != null) list.Add(e);
                 }
             }
             catch { }
-            return list;
+            // Each record holds a native handle: it is released once the caller moves past it.
+            foreach (var e in list) using (e) yield return e;
         }
 
         private static void CodeIntegrity(ScanContext ctx)

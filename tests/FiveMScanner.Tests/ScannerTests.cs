@@ -118,6 +118,8 @@ namespace FiveMScanner.Tests
                 .Write("wmi/root/cimv2/Win32_ComputerSystem.txt", "Manufacturer = QEMU\nModel = Standard PC (Q35)\n")
                 .Write("wmi/root/Microsoft/Windows/Defender/MSFT_MpPreference.txt", "ExclusionPath:string[] = C:\\Giochi\\Tool;N/A: nessuna\nDisableRealtimeMonitoring:bool = false\n")
                 .Write("events/Security.txt", Ago(2) + "\t1102\tMicrosoft-Windows-Eventlog\n" + Ago(24 * 10) + "\t1102\tMicrosoft-Windows-Eventlog\n" + Ago(1) + "\t4624\tx\n")
+                .Write("events/System.txt", Ago(3) + "\t7040\tService Control Manager\tSysMain\tauto start\tdisabled\tSysMain\n"
+                    + Ago(4) + "\t7040\tService Control Manager\tConnected Devices Platform Service\tauto start\tdemand start\tCDPSvc\n")
                 .Write("dns.txt", "    eulen.cc\n    ----------------------------------------\n    Record Name . . . . . : eulen.cc\n    Record Name . . . . . : cfx.re\n"))
             {
                 var ctx = Run(SystemScanner.Run);
@@ -126,6 +128,7 @@ namespace FiveMScanner.Tests
                 Found(ctx, "Lo scanner gira dentro una macchina virtuale (qemu)");
                 Assert.Equal(10, Found(ctx, "Esclusione antivirus: C:\\Giochi\\Tool").Weight);
                 Assert.Single(ctx.Findings, f => f.Title == "Registro Sicurezza cancellato");
+                Assert.Contains("SysMain", Assert.Single(ctx.Findings, f => f.Title == "Tipo di avvio di un servizio chiave modificato").Detail);
                 Assert.Single(ctx.Findings, f => f.Title == "Sito di cheat visitato di recente: eulen.cc");
                 Assert.DoesNotContain(ctx.Findings, f => f.Title.Contains("WSearch") || f.Title.Contains("N/A") || f.Title.Contains("Defender"));
             }

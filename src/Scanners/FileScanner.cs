@@ -20,7 +20,7 @@ namespace FiveMScanner.Scanners
 
         static void RecycleBin(ScanContext ctx)
         {
-            var exeRestored = new List<string>();
+            var binnedExe = new List<string>();
             // Only fixed drives that are ready are searched, and each subfolder of $Recycle.Bin is
             // read as one bin.
             foreach (DriveInfo d in DriveInfo.GetDrives().Where(d => d.IsReady && d.DriveType == DriveType.Fixed))
@@ -63,24 +63,24 @@ namespace FiveMScanner.Scanners
                             if (ctx.AddIfMatch(nm, "File", "File nel cestino: " + nm, orig + "\nCancellato: " + Util.Fmt(del), del, true))
                                 continue;
                             if (del.HasValue && (DateTime.Now - del.Value).TotalDays < 3 && Util.IsExecutable(orig))
-                                exeRestored.Add(Util.Fmt(del) + "  " + orig);
+                                binnedExe.Add(Util.Fmt(del) + "  " + orig);
                         }
                         catch { }
                     }
                     // cestino svuotato di recente
                     try
                     {
-                        DateTime dir = Directory.GetLastWriteTime(sid);
-                        if ((DateTime.Now - dir).TotalHours < 24 && infos.Length == 0)
+                        DateTime lastWrite = Directory.GetLastWriteTime(sid);
+                        if ((DateTime.Now - lastWrite).TotalHours < 24 && infos.Length == 0)
                             ctx.Add(Severity.Info, "File", "Cestino svuotato nelle ultime 24h (" + d.Name + ")",
-                                "Ultima modifica: " + Util.Fmt(dir), 0, dir);
+                                "Ultima modifica: " + Util.Fmt(lastWrite), 0, lastWrite);
                     }
                     catch { }
                 }
             }
-            if (exeRestored.Count > 0)
-                ctx.Add(Severity.Info, "File", "Eseguibili cestinati negli ultimi 3 giorni (" + exeRestored.Count + ")",
-                    string.Join("\n", exeRestored.Take(40)));
+            if (binnedExe.Count > 0)
+                ctx.Add(Severity.Info, "File", "Eseguibili cestinati negli ultimi 3 giorni (" + binnedExe.Count + ")",
+                    string.Join("\n", binnedExe.Take(40)));
         }
 
         static void UserFolders(ScanContext ctx)

@@ -69,11 +69,11 @@ namespace FiveMScanner.Scanners
                     {
                         if ((n++ & 0xFFF) == 0) ScanContext.CancelPoint();
                         if (n > 200000) break;
-                        string by;
+                        string hit;
                         // A cheat-level signature found in a log is recorded as Sospetto with 20
                         // points.
-                        if (Sig.Match(line, out by) == Severity.Cheat)
-                            ctx.Add(Severity.Sospetto, "FiveM", "Nome cheat nel log FiveM [" + by + "]", f.Name + ": " + Util.Trunc(line.Trim(), 300), 20, f.LastWriteTime);
+                        if (Sig.Match(line, out hit) == Severity.Cheat)
+                            ctx.Add(Severity.Sospetto, "FiveM", "Nome cheat nel log FiveM [" + hit + "]", f.Name + ": " + Util.Trunc(line.Trim(), 300), 20, f.LastWriteTime);
                     }
                 }
             }

@@ -44,12 +44,12 @@ namespace FiveMScanner.Scanners {
             // La memoria di explorer conserva i nomi di file e cartelle
             // aperti in questa sessione.
             if (explorer != null) {
-                var boot = Util.ProcessStart(explorer.Id);
+                var explorerStart = Util.ProcessStart(explorer.Id);
                 // Explorer counts as restarted only if its start time is more than 10 minutes
                 // after boot.
-                if (boot != null && (boot.Value - ctx.BootTime).TotalMinutes > 10)
+                if (explorerStart != null && (explorerStart.Value - ctx.BootTime).TotalMinutes > 10)
                     ctx.Add(Severity.Sospetto, "Sistema", "Explorer riavviato dopo l'avvio del PC",
-                        "Avvio PC: " + Util.Fmt(ctx.BootTime) + " - Explorer avviato: " + Util.Fmt(boot), 5, boot);
+                        "Avvio PC: " + Util.Fmt(ctx.BootTime) + " - Explorer avviato: " + Util.Fmt(explorerStart), 5, explorerStart);
                 ctx.Log("Scansione memoria di explorer.exe...");
                 // The explorer memory read is capped at 768 MiB (768 << 20).
                 var hits = MemoryScanner.ScanStrings(explorer.Id, 768L << 20, out _, out string memErr);

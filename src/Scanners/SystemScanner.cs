@@ -229,11 +229,11 @@ namespace FiveMScanner.Scanners
                         continue;
                     }
 
-                    bool pkg = ctx.AddIfMatch(name + " " + key, "UEFI / Driver", "Servizio/driver sospetto installato: " + name,
+                    bool matched = ctx.AddIfMatch(name + " " + key, "UEFI / Driver", "Servizio/driver sospetto installato: " + name,
                         file + "\nIl " + Util.Fmt(rec.TimeCreated), rec.TimeCreated);
                     // The user-folder finding is added only when no signature matched. Kernel-type
                     // services weigh 30, others 10.
-                    if (!pkg && Util.IsUserDir(file))
+                    if (!matched && Util.IsUserDir(file))
                         ctx.Add(Severity.Sospetto, "UEFI / Driver", "Servizio installato da cartella utente: " + name,
                             file + "\nTipo: " + type + "\nIl " + Util.Fmt(rec.TimeCreated), type.ToLowerInvariant().Contains("kernel") ? 30 : 10, rec.TimeCreated);
                 }

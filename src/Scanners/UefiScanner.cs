@@ -88,7 +88,7 @@ namespace FiveMScanner.Scanners
                     }
             }
 
-            string win2 = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            string win = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
             int count = 0;
             foreach (var p in arr)
             {
@@ -116,7 +116,7 @@ namespace FiveMScanner.Scanners
                 {
                     // Only the first matching branch reports, so a module gets at most one
                     // finding. The deleted-file case (35) outranks the others.
-                    bool inWin = path.StartsWith(win2, StringComparison.OrdinalIgnoreCase);
+                    bool inWin = path.StartsWith(win, StringComparison.OrdinalIgnoreCase);
                     bool exists = File.Exists(path);
                     // Requiring ":\" leaves out paths that still have no drive letter, which
                     // File.Exists would always call missing.

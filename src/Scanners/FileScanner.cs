@@ -116,7 +116,7 @@ namespace FiveMScanner.Scanners
                     if (ctx.AddIfMatch(nm, "File", "File sospetto: " + nm, f, SafeTime(f), ext != ".txt")) continue;
                     // Loose .lua files only count in Downloads or on the Desktop.
                     if (ext == ".lua" && isLooseSpot) loose.Add(f);
-                    if ((ext == ".exe" || ext == ".dll"))
+                    if (ext == ".exe" || ext == ".dll")
                     {
                         // Any path containing a "downloads" folder counts, not only the Downloads
                         // target.

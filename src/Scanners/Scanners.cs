@@ -6,9 +6,8 @@ namespace FiveMScanner.Scanners {
 
     internal static class ProcessScanner {
         public static void Run(ScanContext ctx) {
-            var all = System.Diagnostics.Process.GetProcesses();
             System.Diagnostics.Process explorer = null;
-            foreach (var p in all) {
+            foreach (var p in System.Diagnostics.Process.GetProcesses()) {
                 ScanContext.CancelPoint();
                 // ProcessName can throw for a process that exits during enumeration, so that
                 // process is skipped.
@@ -175,7 +174,7 @@ namespace FiveMScanner.Scanners {
                     ScanContext.CancelPoint();
                     Native.MEMORY_BASIC_INFORMATION mi;
                     if (Native.VirtualQueryEx(h, (IntPtr)addr, out mi, (IntPtr)miSize) == IntPtr.Zero) break;
-                    long baseA = ((IntPtr)mi.BaseAddress).ToInt64(), size = ((IntPtr)mi.RegionSize).ToInt64();
+                    long baseA = mi.BaseAddress.ToInt64(), size = mi.RegionSize.ToInt64();
                     // A zero size would leave addr unchanged and loop forever on the same region.
                     if (size <= 0) break;
                     // addr must advance before any of the filters below skip the region, or a

@@ -114,18 +114,18 @@ namespace FiveMScanner
 
             Status("Invio del report...");
             var notes = new System.Collections.Generic.List<string>();
-            string e1 = await Try(() => Report.SendPortal(json, caseCode.Text.Trim(),
+            string portalError = await Try(() => Report.SendPortal(json, caseCode.Text.Trim(),
                 code => result.Text = text += "\r\nCodice caso: " + code));
-            if (e1 != null) notes.Add("Portale: " + e1);
-            string e2 = await Try(() => Report.SendDiscord(ctx, html, json));
-            if (e2 != null)
+            if (portalError != null) notes.Add("Portale: " + portalError);
+            string discordError = await Try(() => Report.SendDiscord(ctx, html, json));
+            if (discordError != null)
             {
-                notes.Add("Discord: " + e2);
+                notes.Add("Discord: " + discordError);
                 try { notes.Add("Copia del report salvata in " + Report.SaveLocal(ctx, html, json)); }
                 catch (Exception ex) { notes.Add("Copia locale non salvata: " + ex.Message); }
             }
-            string e3 = await Try(() => Report.SendApi(json));
-            if (e3 != null) notes.Add("API: " + e3);
+            string apiError = await Try(() => Report.SendApi(json));
+            if (apiError != null) notes.Add("API: " + apiError);
             result.Text = text + "\r\n" + string.Join("\r\n", notes);
             Status(notes.Count == 0 ? "Report inviato. Puoi chiudere lo scanner." : "Scansione terminata. Puoi chiudere lo scanner.");
             start.Enabled = true;

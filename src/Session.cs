@@ -148,7 +148,7 @@ namespace FiveMScanner
                 var t = File.ReadAllText(path, Encoding.UTF8);
                 // Ordinal search for this exact text, spacing included; the report serializer must
                 // write the format key and value with one space after the colon.
-                if (t.IndexOf("\"format\": \"fivem-scanner-report\"", StringComparison.Ordinal) < 0) { error = "Il report salvato non è leggibile"; return false; }
+                if (t.IndexOf("\"format\": \"" + Report.Format + "\"", StringComparison.Ordinal) < 0) { error = "Il report salvato non è leggibile"; return false; }
                 return true;
             }
             catch (Exception e) { error = e.Message; return false; }
